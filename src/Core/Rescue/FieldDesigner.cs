@@ -5,8 +5,8 @@ using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using ZALVETIA.Rescue.Map;
-using ZALVETIA.Math3D;
-using ZALVETIA.Base.Doc;
+using CS.Math3D;
+using CS.Base.Doc;
 
 namespace ZALVETIA.Rescue.Lib
 {

@@ -764,6 +764,13 @@ namespace ZALVETIA.Rescue.Lib
 
 		public void ProcessJPEG(byte[] str)
 		{
+			try
+			{
+				using (MemoryStream ms = new MemoryStream(str))
+				using (Bitmap bmp = new Bitmap(ms))
+					FrontCamBMP = new Bitmap(bmp);
+			}
+			catch { }
 		}
 		public void ProcessPackage(byte[] str)
 		{

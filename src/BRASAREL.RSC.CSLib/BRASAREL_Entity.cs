@@ -326,7 +326,7 @@ namespace ZALVETIA.Rescue.Lib
 
         protected int EntityID_Start = 7000;
         protected bool isInstant = false;
-        protected byte[] _SendBuf = new byte[1024];
+        protected byte[] _SendBuf = new byte[16384];
         /// <summary>
         /// 接收Unity3D传递来的消息
         /// </summary>

@@ -106,7 +106,7 @@ namespace CS.Device
 
         static void ReadLoop(PortEntry entry)
         {
-            char[] buf = new char[256];
+            byte[] buf = new byte[256];
             while (entry.Port.IsOpen)
             {
                 int n;
@@ -122,7 +122,7 @@ namespace CS.Device
                 {
                     return;
                 }
-                entry.Received.Append(buf, 0, n);
+                entry.Received.Append(entry.Port.Encoding.GetString(buf, 0, n));
                 CutPackets(entry);
             }
         }

@@ -15,7 +15,7 @@ using Stubs;
 using ZALVETIA.Rescue.Lib;
 using ZALVETIA.Rescue.Map;
 
-static class Program
+public static class Program
 {
     static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
     static readonly Vector3 FieldPos = new Vector3(0, 0, 10);

@@ -200,7 +200,7 @@ namespace Stubs
             return b == null ? Color.Black : Color.FromArgb(Channel(b.Value.Color.X), Channel(b.Value.Color.Y), Channel(b.Value.Color.Z));
         }
 
-        /// <summary>Distance in cm from p along a heading to the nearest wall or obstacle, at most 255.</summary>
+        /// <summary>Distance in cm from p along a heading (+90 degrees: to the left) to the nearest wall or obstacle, at most 255.</summary>
         short Distance(Vector3 p, double heading, double angle)
         {
             double dx = Math.Sin(heading + angle), dz = Math.Cos(heading + angle), best = 2.55;
@@ -213,7 +213,7 @@ namespace Stubs
                     continue;
                 best = t0;
             }
-            return (short)(best * 100);
+            return (short)Math.Round(best * 100);
         }
 
         static bool Slab(double o, double d, double c, double size, ref double t0, ref double t1)
@@ -242,8 +242,8 @@ namespace Stubs
             }
             idx += 6;
             MSG_Manager.AddToBuffer(ref idx, buf, Distance(e.Position, h, 0));
-            MSG_Manager.AddToBuffer(ref idx, buf, Distance(e.Position, h, -Math.PI / 2));
             MSG_Manager.AddToBuffer(ref idx, buf, Distance(e.Position, h, Math.PI / 2));
+            MSG_Manager.AddToBuffer(ref idx, buf, Distance(e.Position, h, -Math.PI / 2));
             foreach (short s in new short[] { e.LSpeed, e.RSpeed, e.LED1, e.LED2 })
                 MSG_Manager.AddToBuffer(ref idx, buf, s);
             MSG_Manager.AddToBuffer(ref idx, buf, SimuTime);

@@ -18,8 +18,8 @@ build:
 
 test: build
 	$(SERIAL); \
-	$(call MONO,$(TS)) $(XUNIT) $(TS)/Tests.dll -notrait Category=Display; rc=$$?; \
-	xvfb-run -a env $(call MONO,$(TS)) $(XUNIT) $(TS)/Tests.dll -trait Category=Display || rc=1; \
+	$(call MONO,$(TS)) $(XUNIT) $(TS)/Tests.dll -noshadow -notrait Category=Display; rc=$$?; \
+	xvfb-run -a env $(call MONO,$(TS)) $(XUNIT) $(TS)/Tests.dll -noshadow -trait Category=Display || rc=1; \
 	kill $$pid; exit $$rc
 
 run: build

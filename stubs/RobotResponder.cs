@@ -21,6 +21,8 @@ namespace Stubs
         char _myPacketId = '0', _lastPacketId = '0';
         double _x = 1.2, _z = 0.9, _heading;
         DateTime _lastMove = DateTime.Now, _playStart = DateTime.Now;
+        Thread _reader;
+        volatile bool _stopping;
 
         /// <param name="sensors">its sensors but TIME, in component order</param>
         public RobotResponder(string portName, string id, params COMPONENT_ENUM[] sensors)
@@ -35,17 +37,22 @@ namespace Stubs
         public void Start()
         {
             _port.Open();
-            Thread t = new Thread(Loop);
-            t.IsBackground = true;
-            t.Start();
+            _reader = new Thread(Loop);
+            _reader.IsBackground = true;
+            _reader.Start();
         }
 
-        public void Stop() { _port.Close(); }
+        public void Stop()
+        {
+            _stopping = true;
+            _reader.Join();
+            _port.Close();
+        }
 
         void Loop()
         {
             byte[] buf = new byte[256];
-            while (_port.IsOpen)
+            while (!_stopping)
             {
                 int n;
                 try { n = _port.Read(buf, 0, buf.Length); }

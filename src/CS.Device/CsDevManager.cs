@@ -36,6 +36,8 @@ namespace CS.Device
             public SerialPort Port;
             public Dictionary<string, ParsePacket> Handlers = new Dictionary<string, ParsePacket>();
             public StringBuilder Received = new StringBuilder();
+            public Thread Reader;
+            public volatile bool Closing;
         }
 
         static readonly Dictionary<string, PortEntry> _ports = new Dictionary<string, PortEntry>();
@@ -60,9 +62,9 @@ namespace CS.Device
                         return false;
                     }
                     _ports[para.PortName] = entry;
-                    Thread reader = new Thread(() => ReadLoop(entry));
-                    reader.IsBackground = true;
-                    reader.Start();
+                    entry.Reader = new Thread(() => ReadLoop(entry));
+                    entry.Reader.IsBackground = true;
+                    entry.Reader.Start();
                 }
                 lock (entry.Handlers)
                     entry.Handlers[id] = handler;
@@ -99,6 +101,8 @@ namespace CS.Device
                         return 0;
                 }
                 _ports.Remove(para.PortName);
+                entry.Closing = true;
+                entry.Reader.Join();
                 entry.Port.Close();
                 return 0;
             }
@@ -107,7 +111,7 @@ namespace CS.Device
         static void ReadLoop(PortEntry entry)
         {
             byte[] buf = new byte[256];
-            while (entry.Port.IsOpen)
+            while (!entry.Closing)
             {
                 int n;
                 try

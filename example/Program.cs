@@ -338,7 +338,10 @@ public static class Program
         Console.WriteLine("Start on a missing file: {0}", new RE_MusicPlayer(Path.Combine(Dir, "no-such.mp3")).Start());
         RE_MusicPlayer player = new RE_MusicPlayer(file);
         player.nickname = "Theme";
-        Console.WriteLine("{0}: Start {1} -> {2}", player, player.Start(), player.GetPlayState());
+        bool started = player.Start();
+        Console.WriteLine("{0}: Start {1} -> {2}", player, started, player.GetPlayState());
+        if (!started)
+            return;
         player.Play();
         Console.WriteLine("Play -> {0}", player.GetPlayState());
         player.Pause();

@@ -20,7 +20,6 @@ namespace Stubs
         readonly IPEndPoint _server;
         readonly int _actuators;
         int _gameId, _tick, _front = 255, _nearest = 255, _superX, _superY;
-        public int Received;
 
         /// <param name="actuators">how many actuator values the robot takes</param>
         public NetAIClient(int serverPort, int actuators)
@@ -48,7 +47,6 @@ namespace Stubs
                 byte[] d;
                 try { d = _udp.Receive(ref from); }
                 catch (Exception) { return; }
-                Received++;
                 if (d.Length >= 12 && d[2] == 0xcc && d[3] == 0xdd)
                     Command(BitConverter.ToInt32(d, 4), d, (d.Length - 12) / 4);
                 else if (d.Length > 4 && d[2] == 0xff && d[3] == 0xd8)

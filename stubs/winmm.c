@@ -31,9 +31,7 @@ long mciSendString(const char *command, char *ret, int ret_len, void *hwnd)
         opened = 0;
         state = "closed";
     }
-    printf("winmm: %s -> %s%s%s\n", command, rc ? "error 263, " : "", state, opened ? ", " : "");
-    if (opened)
-        printf("       file %s\n", media);
+    printf("winmm: %s -> %s%s%s%s\n", command, rc ? "error 263, " : "", state, opened ? ", file " : "", opened ? media : "");
     fflush(stdout);
     if (ret && ret_len > 0)
         snprintf(ret, ret_len, "%s", state);

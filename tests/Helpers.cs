@@ -53,5 +53,11 @@ static class Helpers
         return sim.Entities[e.EntityID];
     }
 
+    public static void WaitFor(System.Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++)
+            System.Threading.Thread.Sleep(30);
+    }
+
     public static string AILibrary { get { return System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "libai_stub.so"); } }
 }

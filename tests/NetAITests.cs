@@ -27,12 +27,6 @@ public class NetAITests
         blue.bNetAI = true;
     }
 
-    static void WaitFor(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++)
-            Thread.Sleep(30);
-    }
-
     static byte[] Package(int cmd, byte[] data)
     {
         return new byte[] { 0xcc, 0xdd, 0xff, 0xd8 }.Concat(BitConverter.GetBytes(cmd)).Concat(data).Concat(new byte[] { 0xcc, 0xdd, 0xff, 0xd9 }).ToArray();
@@ -63,12 +57,12 @@ public class NetAITests
             Helpers.Run(sim, 1, blue);
             Thread.Sleep(20);
         }
-        WaitFor(() => blue.MyActuators.LSpeed == 50 && blue.FrontCamBMP != null && blue.GetTeamName() == "NetStubAI");
+        Helpers.WaitFor(() => blue.MyActuators.LSpeed == 50 && blue.FrontCamBMP != null && blue.GetTeamName() == "NetStubAI");
         Assert.Equal(new[] { 50, 50 }, new int[] { blue.MyActuators.LSpeed, blue.MyActuators.RSpeed });
         Assert.Equal("NetStubAI", blue.GetTeamName());
         Assert.Equal(new Size(160, 120), blue.FrontCamBMP.Size);
         blue.GetDebugInfo();
-        WaitFor(() => blue.GetDebugInfo().StartsWith("tick="));
+        Helpers.WaitFor(() => blue.GetDebugInfo().StartsWith("tick="));
         Assert.Matches(@"^tick=\d+ front=\d+ laser=\d+ super=\(0,0\)$", blue.GetDebugInfo());
         Assert.Equal(0, blue.GetTeleport());
         Assert.True(blue.IsConnected());

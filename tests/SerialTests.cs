@@ -30,12 +30,6 @@ public class SerialTests : IDisposable
         if (robot != null) robot.Stop();
     }
 
-    static void WaitFor(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++)
-            Thread.Sleep(20);
-    }
-
     static string Num(int v) { return "" + (char)(v / 64 + 48) + (char)(v % 64 + 48); }
 
     [Fact]
@@ -74,7 +68,7 @@ public class SerialTests : IDisposable
         Assert.False(second.bConnected);
         Assert.Equal(-1, second.Close());
         bot.SetLED(2, 1);
-        WaitFor(() => robot.LEDs[2] == 1);
+        Helpers.WaitFor(() => robot.LEDs[2] == 1);
         Assert.Equal(1, robot.LEDs[2]);
         Assert.Equal(0, bot.Close());
         Assert.False(new WheelBot_Real().Connect(new ComPara("/dev/no-such-port", 9600), "BOT003"));
@@ -88,7 +82,7 @@ public class SerialTests : IDisposable
         bot.SetSpeed(50, -25);
         bot.SetLED(1, 1);
         bot.Start();
-        WaitFor(() => robot.PlayState == (int)PlayState.Pause);
+        Helpers.WaitFor(() => robot.PlayState == (int)PlayState.Pause);
         bot.GameID = 2;
         bot.Play();
         for (int i = 0; i < 12; i++)
@@ -110,9 +104,9 @@ public class SerialTests : IDisposable
         Assert.Equal(0, data[4] % 100);
 
         bot.Pause();
-        WaitFor(() => robot.PlayState == (int)PlayState.Pause);
+        Helpers.WaitFor(() => robot.PlayState == (int)PlayState.Pause);
         bot.Stop();
-        WaitFor(() => robot.PlayState == (int)PlayState.Stop);
+        Helpers.WaitFor(() => robot.PlayState == (int)PlayState.Stop);
         Assert.Equal((int)PlayState.Stop, robot.PlayState);
         robot.Stop();
         for (int i = 0; i < 9; i++)

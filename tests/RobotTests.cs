@@ -283,6 +283,12 @@ public class RobotTests
         blue.SetTime(0);
         sim.Step();
         Assert.True(gem.Position.X > 100 || gem.Position == new Vector3(g.x, 0.02f, g.z + 10));
+
+        // times so short that both durations round to zero
+        RE_GEM flash = new RE_GEM(new Vector3(g.x, 0.02f, g.z + 10), new Vector3(0, 0, 0), g.type, "GemBlack");
+        flash.SetRobots(red, blue);
+        flash.SetShowTime(0, 0);
+        sim.Step();
     }
 
     [Fact]

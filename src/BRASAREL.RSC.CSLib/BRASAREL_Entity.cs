@@ -68,7 +68,7 @@ namespace ZALVETIA.Rescue.Lib
                 return;
 
             int dura = (int)_BlueBot.GetTime();
-            long loop = dura %(ShowSeconds + HideSeconds);
+            long loop = dura % Math.Max(1, ShowSeconds + HideSeconds);
 
             if (loop > ShowSeconds)
             {

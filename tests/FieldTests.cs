@@ -78,6 +78,12 @@ public class FieldTests
         // in the special zone the robot stays on that side, in the same place when asked
         Vector4 same = fd.FindNearestResetPoint(new Vector3(-1.0f, 0, 0.3f), new Vector3(0, 0, 0), new List<Vector3>(), true);
         Assert.Equal(new Vector3(-1.0f, 0.032f, 0.3f), new Vector3(same.X, same.Y, same.Z));
+        // an opponent on the special zone leaves no free cell of it: the robot keeps its place
+        Vector4 blocked = new Vector4();
+        Thread reset = new Thread(() => blocked = fd.FindNearestResetPoint(new Vector3(-1.0f, 0, 0.3f), new Vector3(0, 0, 0), new List<Vector3> { new Vector3(-1.0f, 0, 0.3f) }, true)) { IsBackground = true };
+        reset.Start();
+        Assert.True(reset.Join(5000));
+        Assert.Equal(new Vector3(-1.0f, 0.032f, 0.3f), new Vector3(blocked.X, blocked.Y, blocked.Z));
 
         Vector3 placed = fd.FindNearestPoint_ForPlacing(new Vector3(0, 0, 0), new List<Vector3>());
         Assert.False(fd.IsInArea(placed.X, placed.Z, 0.12f, GameAreaType.Obstacle));

@@ -105,6 +105,7 @@ namespace ZALVETIA.Rescue.Lib
 
             while (true)
             {
+                if (index > 6000) return new Vector3(pos.X, 0.032f, pos.Z);
                 int floor = index / 25 + 1;   //离原点的格子数
                 int pos_inFloor = index % 25;
                 int jx = pos_inFloor / 5; //x方向上的格子索引：0-4

@@ -1,39 +1,63 @@
 /* Stand-in for Windows multimedia (winmm.dll), built as libwinmm.so beside the binaries:
- * mciSendString keeps the opened file and its state and prints each command it gets. */
+ * mciSendString keeps each opened file and its state under its alias, counts the open
+ * devices for "sysinfo all quantity open" and prints each command it gets. */
 #include <stdio.h>
 #include <string.h>
 
-static char media[1024];
-static int opened;
-static const char *state = "closed";
+#define DEVICES 16
+static struct { char alias[64]; char media[1024]; const char *state; } dev[DEVICES];
+
+static int find(const char *alias)
+{
+    for (int i = 0; i < DEVICES; i++)
+        if (dev[i].state && strcmp(dev[i].alias, alias) == 0)
+            return i;
+    return -1;
+}
 
 long mciSendString(const char *command, char *ret, int ret_len, void *hwnd)
 {
     long rc = 0;
-    if (strncmp(command, "open \"", 6) == 0 && strstr(command, "alias MediaFile")) {
-        const char *end = strchr(command + 6, '"');
-        size_t len = end ? (size_t)(end - command - 6) : 0;
-        if (len >= sizeof media)
-            len = sizeof media - 1;
-        memcpy(media, command + 6, len);
-        media[len] = 0;
-        opened = 1;
-        state = "stopped";
-    } else if (!opened || !strstr(command, "MediaFile")) {
+    int d = -1, open = 0;
+    char alias[64] = "";
+    const char *as = strstr(command, " alias ");
+    if (strncmp(command, "open \"", 6) == 0 && as && sscanf(as + 7, "%63s", alias) == 1) {
+        for (int i = 0; i < DEVICES && d < 0; i++)
+            if (!dev[i].state || strcmp(dev[i].alias, alias) == 0)
+                d = i;
+        if (d < 0) {
+            rc = 263;
+        } else {
+            const char *end = strchr(command + 6, '"');
+            size_t len = end ? (size_t)(end - command - 6) : 0;
+            if (len >= sizeof dev[d].media)
+                len = sizeof dev[d].media - 1;
+            memcpy(dev[d].media, command + 6, len);
+            dev[d].media[len] = 0;
+            strcpy(dev[d].alias, alias);
+            dev[d].state = "stopped";
+        }
+    } else if (strcmp(command, "sysinfo all quantity open") == 0) {
+        for (int i = 0; i < DEVICES; i++)
+            open += dev[i].state != NULL;
+    } else if (sscanf(command, "%*s %63s", alias) != 1 || (d = find(alias)) < 0) {
         rc = 263; /* MCIERR_INVALID_DEVICE_NAME */
     } else if (strncmp(command, "play", 4) == 0) {
-        state = strstr(command, "REPEAT") ? "playing, repeat" : "playing";
+        dev[d].state = strstr(command, "REPEAT") ? "playing, repeat" : "playing";
     } else if (strncmp(command, "pause", 5) == 0) {
-        state = "paused";
+        dev[d].state = "paused";
     } else if (strncmp(command, "resume", 6) == 0) {
-        state = "playing";
+        dev[d].state = "playing";
     } else if (strncmp(command, "close", 5) == 0) {
-        opened = 0;
-        state = "closed";
+        dev[d].state = NULL;
+        d = -1;
     }
-    printf("winmm: %s -> %s%s%s%s\n", command, rc ? "error 263, " : "", state, opened ? ", file " : "", opened ? media : "");
+    const char *state = d >= 0 ? dev[d].state : "closed";
+    printf("winmm: %s -> %s%s%s%s\n", command, rc ? "error 263, " : "", state, d >= 0 ? ", file " : "", d >= 0 ? dev[d].media : "");
     fflush(stdout);
-    if (ret && ret_len > 0)
+    if (ret && ret_len > 0 && strncmp(command, "sysinfo", 7) == 0)
+        snprintf(ret, ret_len, "%d", open);
+    else if (ret && ret_len > 0)
         snprintf(ret, ret_len, "%s", state);
     return rc;
 }

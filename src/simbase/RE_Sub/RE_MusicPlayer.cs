@@ -17,6 +17,8 @@ namespace ZALVETIA.Rescue.Lib
 		[DllImport("winmm.dll")] 
 		private static   extern   long   mciSendString(string strCommand, StringBuilder strReturn,int iReturnLength, IntPtr hwndCallback);
 		private string _command;
+		private static int _players=0;
+		private string _alias="MediaFile"+System.Threading.Interlocked.Increment(ref _players);
 		private int _MyActionID=-1;
 		public RE_MusicPlayer(string music_filename)
 		{
@@ -56,7 +58,7 @@ namespace ZALVETIA.Rescue.Lib
 		/// </summary>
 		private void MClose()
 		{
-			_command = "close MediaFile";
+			_command = "close "+_alias;
 			mciSendString(_command, null, 0, IntPtr.Zero);
 		}
  
@@ -66,7 +68,7 @@ namespace ZALVETIA.Rescue.Lib
 		/// <param name="sFileName"></param>
 		private void MOpen(string sFileName)
 		{
-			_command = "open \"" + sFileName + "\" type mpegvideo alias MediaFile";
+			_command = "open \"" + sFileName + "\" type mpegvideo alias "+_alias;
 			mciSendString(_command, null, 0, IntPtr.Zero);
 		}
 
@@ -75,7 +77,7 @@ namespace ZALVETIA.Rescue.Lib
 		/// </summary>
 		private void MPause()
 		{	
-			_command = "pause MediaFile";
+			_command = "pause "+_alias;
 			mciSendString(_command, null, 0, IntPtr.Zero);
 		}
 
@@ -84,7 +86,7 @@ namespace ZALVETIA.Rescue.Lib
 		/// </summary>
 		private void MResume()
 		{	
-			_command = "resume MediaFile";
+			_command = "resume "+_alias;
 			mciSendString(_command, null, 0, IntPtr.Zero);
 		}
 
@@ -94,7 +96,7 @@ namespace ZALVETIA.Rescue.Lib
 		/// <param name="loop">roop mode.</param>
 		private void Play( bool loop)
 		{
-			_command = "play MediaFile";
+			_command = "play "+_alias;
 			if (_bLoop) _command += " REPEAT";
 			mciSendString(_command, null, 0, IntPtr.Zero);
 		}
@@ -146,6 +148,7 @@ namespace ZALVETIA.Rescue.Lib
 		public void Resume()
 		{
 			MResume();
+			if (play_state==PlayState.Pause) play_state=PlayState.Playing;
 		}
 
 		public void Play()

@@ -1699,6 +1699,7 @@ namespace ZALVETIA.Rescue.Lib
                     Bitmap bmpFrontCam = new Bitmap(ms);
                     int[] FrontCamBMPData = new int[bmpFrontCam.Width * bmpFrontCam.Height];
                     CopyBitmapToIntArray(bmpFrontCam, FrontCamBMPData);
+                    bmpFrontCam.Dispose(); ms.Dispose();
                     if (bShowFrontCam)
                         Proc_FrontCamBMP(FrontCamBMPData);
                     if (!bNetAI && this._bAILoaded_File)

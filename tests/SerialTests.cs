@@ -143,6 +143,29 @@ public class SerialTests : IDisposable
     }
 
     [Fact]
+    public void Close_WhileAHandlerRepliesOrClosesItsRobot()
+    {
+        ComPara para = new ComPara(Port, 9600);
+        using (SerialPort peer = new SerialPort(Peer, 9600) { Encoding = Encoding.GetEncoding(28591) })
+        {
+            peer.Open();
+            int closed = -2;
+            Assert.True(CsDevManager.Open(para, "BOT008", p => closed = CsDevManager.Close(para, "BOT008")));
+            peer.Write("<!BOT008x!>");
+            Helpers.WaitFor(() => closed != -2);
+            Assert.Equal(0, closed);
+
+            ManualResetEventSlim inHandler = new ManualResetEventSlim();
+            Assert.True(CsDevManager.Open(para, "BOT007", p => { inHandler.Set(); Thread.Sleep(200); CsDevManager.Send(para, "<!BOT007A!>".ToCharArray()); }));
+            peer.Write("<!BOT007x!>");
+            Assert.True(inHandler.Wait(3000));
+            Thread close = new Thread(() => CsDevManager.Close(para, "BOT007")) { IsBackground = true };
+            close.Start();
+            Assert.True(close.Join(3000));
+        }
+    }
+
+    [Fact]
     public void Packets_SetStateAndSensors()
     {
         bot.MyParsePacket(("p12" + "03" + Num(70) + "4" + "x" + Num(15)).ToCharArray());

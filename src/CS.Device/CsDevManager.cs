@@ -88,9 +88,9 @@ namespace CS.Device
         /// <returns>0: 已关闭该机器人; -1: 该机器人未打开</returns>
         public static int Close(ComPara para, string id)
         {
+            PortEntry entry;
             lock (_ports)
             {
-                PortEntry entry;
                 if (para == null || !_ports.TryGetValue(para.PortName, out entry))
                     return -1;
                 lock (entry.Handlers)
@@ -102,10 +102,11 @@ namespace CS.Device
                 }
                 _ports.Remove(para.PortName);
                 entry.Closing = true;
-                entry.Reader.Join();
-                entry.Port.Close();
-                return 0;
             }
+            if (Thread.CurrentThread != entry.Reader)
+                entry.Reader.Join();
+            entry.Port.Close();
+            return 0;
         }
 
         static void ReadLoop(PortEntry entry)

@@ -25,12 +25,12 @@ namespace ZALVETIA.Rescue.Lib
         public static void Start(DIY_WheelWithArm_RobotEntity rob, int port)
         {
             TeamLink link = new TeamLink();
-            link.Socket = new UdpClient(new IPEndPoint(IPAddress.Any, port));
             lock (_links)
             {
                 TeamLink old;
                 if (_links.TryGetValue(rob.Team, out old))
                     old.Socket.Close();
+                link.Socket = new UdpClient(new IPEndPoint(IPAddress.Any, port));
                 _links[rob.Team] = link;
             }
             Thread t = new Thread(() =>
@@ -45,6 +45,8 @@ namespace ZALVETIA.Rescue.Lib
                     }
                     catch (Exception)
                     {
+                        if (link.Socket.Client != null)
+                            continue;
                         return;
                     }
                     link.Client = from;

@@ -22,8 +22,9 @@ long mciSendString(const char *command, char *ret, int ret_len, void *hwnd)
     char alias[64] = "";
     const char *as = strstr(command, " alias ");
     if (strncmp(command, "open \"", 6) == 0 && as && sscanf(as + 7, "%63s", alias) == 1) {
+        d = find(alias);
         for (int i = 0; i < DEVICES && d < 0; i++)
-            if (!dev[i].state || strcmp(dev[i].alias, alias) == 0)
+            if (!dev[i].state)
                 d = i;
         if (d < 0) {
             rc = 263;

@@ -286,12 +286,12 @@ namespace ZALVETIA.Rescue.Lib
                 return;
             }
 
-            int sshIdx = 0;
-            MSG_Manager.AddToBuffer(ref sshIdx, _SendBuf, mbActive);
-            MSG_Manager.AddToBuffer(ref sshIdx, _SendBuf, ToU3D_Position(mPosition));
+            int idx = 0;
+            MSG_Manager.AddToBuffer(ref idx, _SendBuf, mbActive);
+            MSG_Manager.AddToBuffer(ref idx, _SendBuf, ToU3D_Position(mPosition));
 
-            MSG_Manager.AddToBuffer(ref sshIdx, _SendBuf, ToU3D_QRot(mQRot));
-            MSG_Manager.AddMSG(mEntityID, cmdID, _SendBuf, sshIdx);
+            MSG_Manager.AddToBuffer(ref idx, _SendBuf, ToU3D_QRot(mQRot));
+            MSG_Manager.AddMSG(mEntityID, cmdID, _SendBuf, idx);
         }
 
 

@@ -171,18 +171,18 @@ namespace ZALVETIA.Rescue.Lib
 
 		public void SetBotPara_U3D()
 		{
-			int num = 0;
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.bShowLaser);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.LaserPara.X);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.LaserPara.Y);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.LaserPara.Width);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.LaserPara.Height);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.bShowFrontCam);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.CamPara.X);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.CamPara.Y);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.CamPara.Width);
-			MSG_Manager.AddToBuffer(ref num, this._SendBuf, _MyBotPara.CamPara.Height);
-			MSG_Manager.AddMSG(this.EntityID, (int)MSG_ID.SetBotStatus, this._SendBuf, num, true);
+			int idx = 0;
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.bShowLaser);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.LaserPara.X);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.LaserPara.Y);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.LaserPara.Width);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.LaserPara.Height);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.bShowFrontCam);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.CamPara.X);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.CamPara.Y);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.CamPara.Width);
+			MSG_Manager.AddToBuffer(ref idx, this._SendBuf, _MyBotPara.CamPara.Height);
+			MSG_Manager.AddMSG(this.EntityID, (int)MSG_ID.SetBotStatus, this._SendBuf, idx, true);
 
 		}
 		public void BotCamX_Inc()
@@ -309,14 +309,14 @@ namespace ZALVETIA.Rescue.Lib
 
 		private void SetCommand_U3D(bool bBrake=false)
 		{
-			int num = 0;
-			CS.Base.Doc.MSG_Manager.AddToBuffer(ref num, this._SendBuf, this._MyActuators.LSpeed);
-			CS.Base.Doc.MSG_Manager.AddToBuffer(ref num, this._SendBuf, this._MyActuators.RSpeed);
-			CS.Base.Doc.MSG_Manager.AddToBuffer(ref num, this._SendBuf, this._MyActuators.LED1);
-			CS.Base.Doc.MSG_Manager.AddToBuffer(ref num, this._SendBuf, this._MyActuators.LED2);
-			CS.Base.Doc.MSG_Manager.AddToBuffer(ref num, this._SendBuf, (int)RscSYS.GetDeafault_AppID() + 2000);
-			CS.Base.Doc.MSG_Manager.AddToBuffer(ref num, this._SendBuf, bBrake);
-			CS.Base.Doc.MSG_Manager.AddMSG(this.EntityID, (int)MSG_ID.SetCommand, this._SendBuf, num, true);
+			int idx = 0;
+			CS.Base.Doc.MSG_Manager.AddToBuffer(ref idx, this._SendBuf, this._MyActuators.LSpeed);
+			CS.Base.Doc.MSG_Manager.AddToBuffer(ref idx, this._SendBuf, this._MyActuators.RSpeed);
+			CS.Base.Doc.MSG_Manager.AddToBuffer(ref idx, this._SendBuf, this._MyActuators.LED1);
+			CS.Base.Doc.MSG_Manager.AddToBuffer(ref idx, this._SendBuf, this._MyActuators.LED2);
+			CS.Base.Doc.MSG_Manager.AddToBuffer(ref idx, this._SendBuf, (int)RscSYS.GetDeafault_AppID() + 2000);
+			CS.Base.Doc.MSG_Manager.AddToBuffer(ref idx, this._SendBuf, bBrake);
+			CS.Base.Doc.MSG_Manager.AddMSG(this.EntityID, (int)MSG_ID.SetCommand, this._SendBuf, idx, true);
 		}
 
 		//set the speeds, these can be set by user or player or algorithms

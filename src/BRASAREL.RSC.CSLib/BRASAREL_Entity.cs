@@ -280,7 +280,6 @@ namespace ZALVETIA.Rescue.Lib
 
         private void Send_EnState()
         {
-            int cmdID = (int)MSGCMD.SetEntityState;
             if (!isInstant)
             {
                 return;
@@ -291,7 +290,7 @@ namespace ZALVETIA.Rescue.Lib
             MSG_Manager.AddToBuffer(ref idx, _SendBuf, ToU3D_Position(mPosition));
 
             MSG_Manager.AddToBuffer(ref idx, _SendBuf, ToU3D_QRot(mQRot));
-            MSG_Manager.AddMSG(mEntityID, cmdID, _SendBuf, idx);
+            MSG_Manager.AddMSG(mEntityID, (int)MSGCMD.SetEntityState, _SendBuf, idx);
         }
 
 

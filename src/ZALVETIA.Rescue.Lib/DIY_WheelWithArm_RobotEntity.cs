@@ -370,16 +370,13 @@ namespace ZALVETIA.Rescue.Lib
                 mSensorValues[SensorIndex++] = this.mMySensors.CS2_B = msg[index + 11];
 
 				index += 12;
-				short w = BitConverter.ToInt16(msg, index);
-				w = BitConverter.ToInt16(msg, index + 2);
-				w = BitConverter.ToInt16(msg, index + 4);
 				index += 6;
 
 
 				//US sensors
-				mSensorValues[25] = this.mMySensors.US_Front = w = BitConverter.ToInt16(msg, index);
-				mSensorValues[27] = this.mMySensors.US_Left = w = BitConverter.ToInt16(msg, index + 2);
-				mSensorValues[28] = this.mMySensors.US_Right = w = BitConverter.ToInt16(msg, index + 4);
+				mSensorValues[25] = this.mMySensors.US_Front = BitConverter.ToInt16(msg, index);
+				mSensorValues[27] = this.mMySensors.US_Left = BitConverter.ToInt16(msg, index + 2);
+				mSensorValues[28] = this.mMySensors.US_Right = BitConverter.ToInt16(msg, index + 4);
 				index += 6;
 
 				//actuators fb
@@ -738,8 +735,7 @@ namespace ZALVETIA.Rescue.Lib
 					List<byte> ret = new List<byte>(str);
 					ret.RemoveRange(0, 10);
 					ret.RemoveRange(ret.Count - 2, 2);
-					string team_name = System.Text.Encoding.ASCII.GetString(ret.ToArray());
-					return team_name;
+					return System.Text.Encoding.ASCII.GetString(ret.ToArray());
 				}
 				catch { }
 			}
@@ -804,8 +800,7 @@ namespace ZALVETIA.Rescue.Lib
 					List<byte> ret = new List<byte>(str);
 					ret.RemoveRange(0, 6);
 					ret.RemoveRange(ret.Count - 2, 2);
-					string debug_info = System.Text.Encoding.ASCII.GetString(ret.ToArray());
-					FB_DebugInfo = debug_info;
+					FB_DebugInfo = System.Text.Encoding.ASCII.GetString(ret.ToArray());
 				}
 				catch { }
 			}
@@ -819,8 +814,7 @@ namespace ZALVETIA.Rescue.Lib
 					List<byte> ret = new List<byte>(str);
 					ret.RemoveRange(0, 10);
 					ret.RemoveRange(ret.Count - 2, 2);
-					string team_name = System.Text.Encoding.ASCII.GetString(ret.ToArray());
-					FB_TeamName = team_name;
+					FB_TeamName = System.Text.Encoding.ASCII.GetString(ret.ToArray());
 				}
 				catch (Exception e)
 				{
@@ -1141,7 +1135,6 @@ namespace ZALVETIA.Rescue.Lib
 						else
 							data[data_index] = mSensorValuesRecord[delay, i];
 					}
-					RE_Component com = DIY_Helper.FindComponent(this._re_interface, (COMPONENT_ENUM)i);
 				}
 			}
 			return true;
@@ -1163,7 +1156,6 @@ namespace ZALVETIA.Rescue.Lib
 					if (command_index >= this._ActuatorPara_Num)
 						return false;
 					mSensorValues[i] = command[command_index];//为了代码统一
-					RE_Component com = DIY_Helper.FindComponent(this._re_interface, (COMPONENT_ENUM)i);
 				}
 			}
 
@@ -1461,7 +1453,7 @@ namespace ZALVETIA.Rescue.Lib
 
             UpdateGPSSensor();
 
-            bool ret = this.GetSensorData(ref data);
+            this.GetSensorData(ref data);
             for (int i = 0; i < 53; i++)
             {
                 mSensorValuesRecord[9, i] = mSensorValuesRecord[8, i];

@@ -315,8 +315,6 @@ namespace ZALVETIA.Rescue.Lib
                 float thickness = 0.002f;
                 float delx = pt.rect.Width / 2+thickness/2;
                 float delz = pt.rect.Height / 2+thickness/2;
-                float lenx = pt.rect.Width + thickness;
-                float lenz = pt.rect.Height ;
 
                 a = new BoxInfo(pt.cx, pt.cz + delz, pt.rect.Width + 2 * thickness,
                     thickness, 2*one_level_thick, 0.6f, 0.6f, 0.6f);
@@ -606,7 +604,7 @@ namespace ZALVETIA.Rescue.Lib
                     switch (fob.ObjType)
                     {
                         case FieldObjectType.ObjectPuzzle:
-                            field_info.all_Boxs.AddRange(AddObjectBox(fob)); ;
+                            field_info.all_Boxs.AddRange(AddObjectBox(fob));
                             break;
 
                         case FieldObjectType.ObjectGemRed:
@@ -781,24 +779,21 @@ namespace ZALVETIA.Rescue.Lib
         public bool IsInSpecialZone(float cx, float cy)
         {
             Point pt = GetMapXY(cx, cy);
-            bool bRet = (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.SpecialZone) > 0;
-            return bRet;
+            return (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.SpecialZone) > 0;
            
         }
 
         public bool IsInSwampLand(float cx, float cy)
         {
             Point pt = GetMapXY(cx, cy);
-            bool bRet = (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.SwampLand) > 0;
-            return bRet;
+            return (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.SwampLand) > 0;
 
         }
 
         public bool IsInBlindArea(float cx , float cy)
         {
             Point pt = GetMapXY(cx, cy);
-            bool bRet = (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.BlindArea) > 0;
-            return bRet;
+            return (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.BlindArea) > 0;
         }
 
         public FieldObjectType  IsInObjectBox(float cx, float cy)
@@ -892,8 +887,7 @@ namespace ZALVETIA.Rescue.Lib
         public bool IsInTrap(float cx, float cy)
         {
             Point pt = GetMapXY(cx, cy);
-            bool bRet = (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.Trap) > 0;
-            return bRet;
+            return (_MapInfo[pt.X, pt.Y] & (byte)GameAreaType.Trap) > 0;
             
         }
 
@@ -963,9 +957,8 @@ namespace ZALVETIA.Rescue.Lib
         private string WriteFaces(ref int face_id, FieldMat fm)
         {
             string str = "";
-            int temp = face_id / 8;
 
-            str = str + "g Cube_" + temp.ToString() + "\r\n";
+            str = str + "g Cube_" + (face_id / 8).ToString() + "\r\n";
             str = str + "usemtl " + fm.ToString() + "\r\n";
             str += "s off " + "\r\n";
 
@@ -1116,9 +1109,7 @@ namespace ZALVETIA.Rescue.Lib
 
             Vector3 base_dim = new Vector3(field_len, thickness, field_width);
             Vector3 wall_dim = new Vector3(field_len, field_side_height, thickness);
-            Vector3 wall_half = new Vector3(field_len / 2, field_side_height, thickness);
             Vector3 side_dim = new Vector3(thickness, field_side_height, field_width);
-            Vector3 side_half = new Vector3(thickness, field_side_height, field_width / 2);
 
 
 
@@ -1241,7 +1232,7 @@ namespace ZALVETIA.Rescue.Lib
                 double pp = rdm.NextDouble() * 3.999f;
                 pos = (int)(1 + pp);
 
-                Vector3 pt = new Vector3(1000, 1000, 1000); ;
+                Vector3 pt = new Vector3(1000, 1000, 1000);
                 x = field_info.Dimension.X / 2 - 0.15f;
                 z = field_info.Dimension.Y / 2 - 0.15f;
                 float cx = (float)(rdm.NextDouble() * 2 - 1);

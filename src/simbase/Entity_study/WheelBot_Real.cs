@@ -275,9 +275,8 @@ namespace ZALVETIA.Rescue.Lib
 		public void SetSpeed( int left_speed, int right_speed)
 		{
 			char[] cmd_buf=new char[15];
-			char ch='V';
 			SetHead(ref cmd_buf);
-			cmd_buf[8]=ch;//V
+			cmd_buf[8]='V';
 
 			cmd_buf[9]=(char)(53+left_speed/10);
 			cmd_buf[10]=(char)(53+left_speed%10);
@@ -494,11 +493,9 @@ namespace ZALVETIA.Rescue.Lib
 						}
 
 						int[] Temp_mSensorValues=new int[_SensorPara_Num];
-                        int iSum = 0;
 						for (int i=0;i<PackageCompNum;i++)
 						{
 							Temp_mSensorValues[i]=GenNumber(packet[2*i+2],packet[2*i+3]);
-                            iSum += Temp_mSensorValues[i];
 						}
 
 						int j=-1;

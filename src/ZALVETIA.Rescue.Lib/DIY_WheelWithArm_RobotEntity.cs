@@ -355,7 +355,7 @@ namespace ZALVETIA.Rescue.Lib
 
 			if (msgCmdID == (int)MSG_ID.MSG_Sensors)
 			{
-				int ticks = (int)(BitConverter.ToInt32(msg, index));
+				int ticks = BitConverter.ToInt32(msg, index);
 				if (ticks == this.mMySensors.Ticks)
 					return 0;
 				this.mMySensors.Ticks = ticks;

@@ -495,12 +495,12 @@ namespace ZALVETIA.Rescue.Lib
         }
         private void AddResetPoint16(FieldObject fob)
         {
-            Vector4 stp = new Vector4(fob.CX, 0.16F, fob.CY , (float)fob.Direction * 90);
+            Vector4 stp = new Vector4(fob.CX, 0.16F, fob.CY , fob.Direction * 90);
             field_info.ResetPt.Add(stp);
         }
         private void AddRobot16(FieldObject fob)
         {
-            Vector4 stp = new Vector4(fob.CX, 0.00F, fob.CY, (float)fob.Direction * 90);
+            Vector4 stp = new Vector4(fob.CX, 0.00F, fob.CY, fob.Direction * 90);
             if (fob.ObjType == FieldObjectType.RobotStartBlue)
             {
                 field_info.StartPoint_BlueA = stp;
@@ -515,7 +515,7 @@ namespace ZALVETIA.Rescue.Lib
 
         private void AddTeleport16(FieldObject fob)
         {
-            Vector4 stp = new Vector4(fob.CX, 0.16F, fob.CY , (float)fob.Direction * 90);
+            Vector4 stp = new Vector4(fob.CX, 0.16F, fob.CY , fob.Direction * 90);
 
             if (fob.ObjType == FieldObjectType.TeleportBlue1) { field_info.TeleportBlue[1] = stp; }
             else if (fob.ObjType == FieldObjectType.TeleportBlue2) { field_info.TeleportBlue[2] = stp; }
@@ -692,7 +692,7 @@ namespace ZALVETIA.Rescue.Lib
             Bitmap bmp;
             using (Bitmap tmp = new Bitmap(file_name))
             {
-                bmp = new Bitmap((System.Drawing.Image)tmp);
+                bmp = new Bitmap(tmp);
             }
             return bmp;
         }

@@ -54,7 +54,7 @@ namespace ZALVETIA.Rescue.Lib
 			_ActuatorPara_Num = 0;
 			foreach (RE_Component comp in re_interface.Components)
 			{
-				if ((int)comp.Component>(int)COMPONENT_ENUM.PhotoTransducer && (int)comp.Component<(int)COMPONENT_ENUM.VisionBoard)
+				if (comp.Component>COMPONENT_ENUM.PhotoTransducer && comp.Component<COMPONENT_ENUM.VisionBoard)
 				{
 					_ActuatorPara_Num++;
 					if(comp.Pin1>=LOGIC_PIN.pin13 && comp.Pin1<=LOGIC_PIN.pin16) _bLogoMotor=true;
@@ -96,7 +96,7 @@ namespace ZALVETIA.Rescue.Lib
 					}
 
 				}
-				if ((int)comp.Component>(int)COMPONENT_ENUM.VisionBoard && (int)comp.Component<(int)COMPONENT_ENUM.COMPONENT_NUMBER)_SensorPara_Num++;
+				if (comp.Component>COMPONENT_ENUM.VisionBoard && comp.Component<COMPONENT_ENUM.COMPONENT_NUMBER)_SensorPara_Num++;
 				_bComponent[(int)comp.Component]=true;
 				_CompMax[(int)comp.Component]=comp.Max;
 				_CompMin[(int)comp.Component]=comp.Min;
@@ -310,7 +310,7 @@ namespace ZALVETIA.Rescue.Lib
 			if(bNew)
 			{	iReSendCount=12;
 				send_px_id++;
-				if(send_px_id>122) send_px_id=(byte)(48);
+				if(send_px_id>122) send_px_id=48;
 			}
 			iReSendCount--;
 			if (iReSendCount <=0) return;

@@ -43,8 +43,8 @@ namespace ZALVETIA.Rescue.Lib
 			sms = this._AILoader.gGetMySMS();
 			if (!bUpdateOppoSMS)
 				sms = 0;
-			PosX = mSensorValues[45];
-			PosY = mSensorValues[46];
+			PosX = mSensorValues[(int)COMPONENT_ENUM.GPS_X];
+			PosY = mSensorValues[(int)COMPONENT_ENUM.GPS_Y];
 		}
 
 
@@ -728,7 +728,7 @@ namespace ZALVETIA.Rescue.Lib
 			if (str[0] != 0xcc && str[1] != 0xdd)
 				return "";
 			int CMD_ID = BitConverter.ToInt32(str, 2);
-			if (CMD_ID == 1)
+			if (CMD_ID == (int)AI_CMD.GetID)
 			{
 				try
 				{
@@ -1078,7 +1078,7 @@ namespace ZALVETIA.Rescue.Lib
 		private bool GetSensorData(ref int[] data)
 		{
 			int data_index = -1;
-			for (int i = 25; i < 53; i++)
+			for (int i = (int)COMPONENT_ENUM.VisionBoard + 1; i < (int)COMPONENT_ENUM.COMPONENT_NUMBER; i++)
 			{
 				if (bComponent[i])
 				{
@@ -1102,7 +1102,7 @@ namespace ZALVETIA.Rescue.Lib
 		{
 			data = new int[this._SensorPara_Num];
 			int data_index = -1;
-			for (int i = 25; i < 53; i++)
+			for (int i = (int)COMPONENT_ENUM.VisionBoard + 1; i < (int)COMPONENT_ENUM.COMPONENT_NUMBER; i++)
 			{
 				if (bComponent[i])
 				{
@@ -1119,7 +1119,7 @@ namespace ZALVETIA.Rescue.Lib
 		private bool GetSensorData(ref int[] data, int time, int delay)
 		{
 			int data_index = -1;
-			for (int i = 25; i < 53; i++)
+			for (int i = (int)COMPONENT_ENUM.VisionBoard + 1; i < (int)COMPONENT_ENUM.COMPONENT_NUMBER; i++)
 			{
 				if (bComponent[i])
 				{
@@ -1148,7 +1148,7 @@ namespace ZALVETIA.Rescue.Lib
 			int[] command = new int[this._ActuatorPara_Num];
 			GetActuatorCommand(command);
 			int command_index = -1;
-			for (int i = (int)CS.Base.RobotDesign.COMPONENT_ENUM.SPEED_L; i < 24; i++)
+			for (int i = (int)CS.Base.RobotDesign.COMPONENT_ENUM.SPEED_L; i < (int)CS.Base.RobotDesign.COMPONENT_ENUM.VisionBoard; i++)
 			{
 				if (bComponent[i])
 				{
@@ -1306,19 +1306,19 @@ namespace ZALVETIA.Rescue.Lib
 				str += "RY:" + ((int)(Rotation.Y * 1000)).ToString() + ";";
 				str += "RZ:" + ((int)(Rotation.Z * 1000)).ToString() + ";";
 				for (int i = 0; i < 9; i++)
-					str += "C" + i.ToString() + ":" + mSensorValues[i + 33].ToString() + ";";
+					str += "C" + i.ToString() + ":" + mSensorValues[i + (int)COMPONENT_ENUM.COL_SENSOR_L_RED].ToString() + ";";
 				for (int i = 0; i < 3; i++)
 					str += "U" + i.ToString() + ":" + mSensorValues[i + 25].ToString() + ";";
-				str += "CP:" + mSensorValues[49].ToString() + ";";
-				str += "T:" + mSensorValues[52].ToString() + ";";
+				str += "CP:" + mSensorValues[(int)COMPONENT_ENUM.COMPASS_Y].ToString() + ";";
+				str += "T:" + mSensorValues[(int)COMPONENT_ENUM.ELAPSED].ToString() + ";";
 
-				str += "CP:" + mSensorValues[49].ToString() + ";";
-				str += "TX:" + mSensorValues[47].ToString() + ";";
-				str += "TY:" + mSensorValues[48].ToString() + ";";
+				str += "CP:" + mSensorValues[(int)COMPONENT_ENUM.COMPASS_Y].ToString() + ";";
+				str += "TX:" + mSensorValues[(int)COMPONENT_ENUM.TILT_X].ToString() + ";";
+				str += "TY:" + mSensorValues[(int)COMPONENT_ENUM.TILT_Z].ToString() + ";";
 
-				str += "W1:" + mSensorValues[6].ToString() + ";";
-				str += "W2:" + mSensorValues[7].ToString() + ";";
-				str += "LED1:" + mSensorValues[18].ToString() + ";";
+				str += "W1:" + mSensorValues[(int)COMPONENT_ENUM.SPEED_L].ToString() + ";";
+				str += "W2:" + mSensorValues[(int)COMPONENT_ENUM.SPEED_R].ToString() + ";";
+				str += "LED1:" + mSensorValues[(int)COMPONENT_ENUM.LED1].ToString() + ";";
 				str += "LED2:" + mSensorValues[19].ToString() + ";\r\n";
 
 				this._Archive_Str += str;
@@ -1333,15 +1333,15 @@ namespace ZALVETIA.Rescue.Lib
 
 		private void CreateChidren()
 		{
-			for (int i = 0; i < 53; i++)
+			for (int i = 0; i < (int)COMPONENT_ENUM.COMPONENT_NUMBER; i++)
 				this._bComponent[i] = false;
 			this._SensorPara_Num = 0;
 			this._ActuatorPara_Num = 0;
 			foreach (RE_Component child in this._re_interface.Components)
 			{
-				if (((int)child.Component) > 5 && ((int)child.Component) < 24)
+				if (child.Component > COMPONENT_ENUM.PhotoTransducer && child.Component < COMPONENT_ENUM.VisionBoard)
 					this._ActuatorPara_Num++;
-				if (((int)child.Component) > 24 && ((int)child.Component) < 53)
+				if (child.Component > COMPONENT_ENUM.VisionBoard && child.Component < COMPONENT_ENUM.COMPONENT_NUMBER)
 					this._SensorPara_Num++;
 				this._bComponent[(int)child.Component] = true;
 			}
@@ -1454,7 +1454,7 @@ namespace ZALVETIA.Rescue.Lib
             UpdateGPSSensor();
 
             this.GetSensorData(ref data);
-            for (int i = 0; i < 53; i++)
+            for (int i = 0; i < (int)COMPONENT_ENUM.COMPONENT_NUMBER; i++)
             {
                 mSensorValuesRecord[9, i] = mSensorValuesRecord[8, i];
                 mSensorValuesRecord[8, i] = mSensorValuesRecord[7, i];
@@ -1469,8 +1469,8 @@ namespace ZALVETIA.Rescue.Lib
             }
         }
         private double _elapsed = 0;
-        protected int[] mSensorValues = new int[53];
-        private int[,] mSensorValuesRecord = new int[10, 53];
+        protected int[] mSensorValues = new int[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
+        private int[,] mSensorValuesRecord = new int[10, (int)COMPONENT_ENUM.COMPONENT_NUMBER];
         /// <summary>
         /// Update all the sensors and actuators,这个是实体机器人与平台的接口
         /// </summary>
@@ -1515,7 +1515,7 @@ namespace ZALVETIA.Rescue.Lib
         private CS.Base.RobotDesign.RE_Interface _re_interface = null;
 
         #region Open Properties
-        private bool[] _bComponent = new bool[53];
+        private bool[] _bComponent = new bool[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
         [Browsable(false)]
         public bool[] bComponent
         {

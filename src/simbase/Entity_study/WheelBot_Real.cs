@@ -23,13 +23,13 @@ namespace ZALVETIA.Rescue.Lib
 
 		
 		bool _bLogoMotor=false;
-		int[] _CompMax = new int[53];
-		int[] _CompMin = new int[53];
-		string[] _CompName = new string[53];
-		string[] _CompPicturName = new string[53];
+		int[] _CompMax = new int[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
+		int[] _CompMin = new int[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
+		string[] _CompName = new string[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
+		string[] _CompPicturName = new string[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
 		System.Guid _IntefaceID;
 		RE_Interface _re_interface=null;
-		bool[] _bComponent = new bool[53];
+		bool[] _bComponent = new bool[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
 		int _SensorPara_Num;
 		int _ActuatorPara_Num;
 		int _WheelID_1=0;
@@ -38,7 +38,7 @@ namespace ZALVETIA.Rescue.Lib
 		int _WheelID_4=0;
 		public byte recv_pk_id=48;
 		public byte send_px_id=48;
-		int[] mSensorValues = new Int32[53];
+		int[] mSensorValues = new Int32[(int)COMPONENT_ENUM.COMPONENT_NUMBER];
 		int iReSendCount=0;
 		int BotTime;
 
@@ -49,7 +49,7 @@ namespace ZALVETIA.Rescue.Lib
 		public WheelBot_Real(string NickName, CS.Device.ComPara PortPara, string ID,RE_Interface re_interface)
 		{
 			_re_interface=re_interface;
-			for (int i=0;i<53;i++)	_bComponent[i]=false;
+			for (int i=0;i<(int)COMPONENT_ENUM.COMPONENT_NUMBER;i++)	_bComponent[i]=false;
 			_SensorPara_Num = 0;
 			_ActuatorPara_Num = 0;
 			foreach (RE_Component comp in re_interface.Components)

@@ -47,31 +47,22 @@ namespace ZALVETIA.Rescue.Lib
 
             Vector4 color = new Vector4(0.1f, 0.2f, 0.1f, 1.0f);
 
-            BoxShape box1 = new BoxShape(new Vector3(w / 2 - thick / 2, mcy, 0), dim3, color);
-            BoxShapes.Add(box1);
-            BoxShape box11 = new BoxShape(new Vector3(w / 4 - thick / 2, mcy, 0), dim4, color);
-            BoxShapes.Add(box11);
+            BoxShapes.Add(new BoxShape(new Vector3(w / 2 - thick / 2, mcy, 0), dim3, color));
+            BoxShapes.Add(new BoxShape(new Vector3(w / 4 - thick / 2, mcy, 0), dim4, color));
 
-            BoxShape box2 = new BoxShape(new Vector3(-w / 2 + thick / 2, mcy, 0), dim3, color);
-            BoxShapes.Add(box2);
-            BoxShape box22 = new BoxShape(new Vector3(-w / 4 + thick / 2, mcy, 0), dim4, color);
-            BoxShapes.Add(box22);
+            BoxShapes.Add(new BoxShape(new Vector3(-w / 2 + thick / 2, mcy, 0), dim3, color));
+            BoxShapes.Add(new BoxShape(new Vector3(-w / 4 + thick / 2, mcy, 0), dim4, color));
           
-            BoxShape box3 = new BoxShape(new Vector3(0, mcy, d / 2 - thick / 2), dim1, color);
-            BoxShapes.Add(box3);
-            BoxShape box33 = new BoxShape(new Vector3(0, mcy, d/ 4 - thick / 2), dim2, color);
-            BoxShapes.Add(box33);
+            BoxShapes.Add(new BoxShape(new Vector3(0, mcy, d / 2 - thick / 2), dim1, color));
+            BoxShapes.Add(new BoxShape(new Vector3(0, mcy, d/ 4 - thick / 2), dim2, color));
 
           
-            BoxShape box4 = new BoxShape(new Vector3(0, mcy, -d / 2 + thick / 2), dim1, color);
-            BoxShapes.Add(box4);
-            BoxShape box44 = new BoxShape(new Vector3(0, mcy, -d / 4 + thick / 2), dim2, color);
-            BoxShapes.Add(box44);
+            BoxShapes.Add(new BoxShape(new Vector3(0, mcy, -d / 2 + thick / 2), dim1, color));
+            BoxShapes.Add(new BoxShape(new Vector3(0, mcy, -d / 4 + thick / 2), dim2, color));
            
             color = new Vector4(0.76f, 0.76f, 0.76f, 1.0f);
 
-            BoxShape box5 = new BoxShape(new Vector3(0, thick / 2,0), mainSize, color);
-            BoxShapes.Add(box5);
+            BoxShapes.Add(new BoxShape(new Vector3(0, thick / 2,0), mainSize, color));
 
        
 
@@ -80,8 +71,7 @@ namespace ZALVETIA.Rescue.Lib
                 BoxInfo bx = fi.all_Boxs[i];
                 Vector3 dim = new Vector3(bx.width, bx.thickness, bx.height);
                 Vector3 pos = new Vector3(bx.cx, thick + bx.thickness/2, bx.cz);
-                BoxShape box_i = new BoxShape(pos, dim, new Vector4(bx.red, bx.green, bx.blue, 1));
-                BoxShapes.Add(box_i);
+                BoxShapes.Add(new BoxShape(pos, dim, new Vector4(bx.red, bx.green, bx.blue, 1)));
             }
             
            
@@ -109,22 +99,17 @@ namespace ZALVETIA.Rescue.Lib
 
             Vector4 color = new Vector4(0.1f, 0.3f, 0.2f, 1.0f);
 
-            BoxShape box1 = new BoxShape(new Vector3(w / 2 - thick / 2, mcy, 0), dim3, color);
-            BoxShapes.Add(box1);
+            BoxShapes.Add(new BoxShape(new Vector3(w / 2 - thick / 2, mcy, 0), dim3, color));
 
             
-            BoxShape box2 = new BoxShape(new Vector3(-w / 2 + thick / 2, mcy, 0), dim3, color);
-            BoxShapes.Add(box2);
+            BoxShapes.Add(new BoxShape(new Vector3(-w / 2 + thick / 2, mcy, 0), dim3, color));
  
 
-            BoxShape box3 = new BoxShape(new Vector3(0, mcy, d / 2 - thick / 2), dim1, color);
-            BoxShapes.Add(box3);
+            BoxShapes.Add(new BoxShape(new Vector3(0, mcy, d / 2 - thick / 2), dim1, color));
           
-            BoxShape box4 = new BoxShape(new Vector3(0, mcy, -d / 2 + thick / 2), dim1, color);
-            BoxShapes.Add(box4);
+            BoxShapes.Add(new BoxShape(new Vector3(0, mcy, -d / 2 + thick / 2), dim1, color));
     
-            BoxShape box5 = new BoxShape(new Vector3(0, thick / 2, 0), mainSize, color);
-            BoxShapes.Add(box5);
+            BoxShapes.Add(new BoxShape(new Vector3(0, thick / 2, 0), mainSize, color));
 
    
 
@@ -134,8 +119,7 @@ namespace ZALVETIA.Rescue.Lib
                 color = new Vector4(bx.red, bx.green, bx.blue, 1);
                 Vector3 dim = new Vector3(bx.width, bx.thickness+0.002f, bx.height);
                 Vector3 pos = new Vector3(bx.cx, thick + bx.thickness / 2, bx.cz);
-                BoxShape box_i = new BoxShape(pos, dim, color);
-                BoxShapes.Add(box_i);
+                BoxShapes.Add(new BoxShape(pos, dim, color));
             }
 
 
@@ -151,33 +135,27 @@ namespace ZALVETIA.Rescue.Lib
             float d = fi.Dimension.Y;
             float height = 0.14f;
             float mcy = height / 2 + thick / 2;
-            float wallThick = WallThick;
 
             Vector3 mainSize = new Vector3(w+0.6f, thick, d + 0.6f);
 
 
-            Vector3 dim4 = new Vector3(w + wallThick*2, 0.002f, wallThick);
-            Vector3 dim5 = new Vector3(wallThick, 0.002f, d);
+            Vector3 dim4 = new Vector3(w + WallThick*2, 0.002f, WallThick);
+            Vector3 dim5 = new Vector3(WallThick, 0.002f, d);
 
 
             Vector4 color = new Vector4(1.0f, 1f, 0, 1.0f);
 
-            BoxShape box11 = new BoxShape(new Vector3(w / 2 + wallThick / 2, thick, 0), dim5, color);
-            BoxShapes.Add(box11);
+            BoxShapes.Add(new BoxShape(new Vector3(w / 2 + WallThick / 2, thick, 0), dim5, color));
 
-                BoxShape box22 = new BoxShape(new Vector3(-w / 2 - wallThick/ 2, thick, 0), dim5, color);
-            BoxShapes.Add(box22);
+            BoxShapes.Add(new BoxShape(new Vector3(-w / 2 - WallThick/ 2, thick, 0), dim5, color));
 
-            BoxShape box33 = new BoxShape(new Vector3(0, thick, d / 2+ wallThick/2), dim4, color);
-            BoxShapes.Add(box33);
+            BoxShapes.Add(new BoxShape(new Vector3(0, thick, d / 2+ WallThick/2), dim4, color));
 
-            BoxShape box44 = new BoxShape(new Vector3(0, thick, -d / 2-wallThick / 2), dim4, color);
-            BoxShapes.Add(box44);
+            BoxShapes.Add(new BoxShape(new Vector3(0, thick, -d / 2-WallThick / 2), dim4, color));
 
             color = new Vector4(0.82f, 0.82f, 0.82f, 1.0f);
 
-            BoxShape box5 = new BoxShape(new Vector3(0, thick / 2, 0), mainSize, color);
-            BoxShapes.Add(box5);
+            BoxShapes.Add(new BoxShape(new Vector3(0, thick / 2, 0), mainSize, color));
 
 
             if ( bBlindArea )
@@ -188,8 +166,7 @@ namespace ZALVETIA.Rescue.Lib
                     color = new Vector4(bx.red, bx.green, bx.blue, 1);
                     Vector3 dim = new Vector3(bx.width, bx.thickness + 0.002f, bx.height);
                     Vector3 pos = new Vector3(bx.cx, thick + bx.thickness, bx.cz);
-                    BoxShape box_i = new BoxShape(pos, dim, color);
-                    BoxShapes.Add(box_i);
+                    BoxShapes.Add(new BoxShape(pos, dim, color));
                 }
 
             }

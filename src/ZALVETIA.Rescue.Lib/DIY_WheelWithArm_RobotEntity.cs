@@ -370,6 +370,7 @@ namespace ZALVETIA.Rescue.Lib
                 mSensorValues[SensorIndex++] = this.mMySensors.CS2_B = msg[index + 11];
 
 				index += 12;
+				//rotation, not used: see UpdateCompassAndTiltSensor
 				index += 6;
 
 
